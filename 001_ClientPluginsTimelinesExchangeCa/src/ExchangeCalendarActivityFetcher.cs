@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using ManicTime.Office365Calendar;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    /// <summary>
+    /// Supplies calendar events for one timeline as activities, newest end time first.
+    /// </summary>
+    public class ExchangeCalendarActivityFetcher : IActivityFetcher
+    {
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
+        private readonly Office365Credentials _credentials;
+        private readonly Office365CalendarService _office365CalenderService;
+        private readonly IPE _ipe;
+        private readonly GlobalAppSettings _globalAppSettings;
+        public ExchangeCalendarActivityFetcher(
+            ITimelineEntityFactory timelineEntityFactory,
+            Office365Credentials credentials,
+            Office365CalendarService office365CalenderService,
+            IPE iIpe,
+            GlobalAppSettings globalAppSettings)
+        {
+            _timelineEntityFactory = timelineEntityFactory;
+            _credentials = credentials;
+            _office365CalenderService = office365CalenderService;
+            _ipe = iIpe;
+            _globalAppSettings = globalAppSettings;
+        }
+        /// <summary>
+        /// startDate, endDate, query and defaultNodeBehavior are ignored; the whole result of
+        /// GetEvents is returned for any range.
+        /// </summary>
+        public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
+        {
+            // Groups and activities are created through the factory so each one is bound to this
+            // timeline.
+            Func<Group> groupFactory = () => _timelineEntityFactory.Create<Group>(timeline);
+            Func<Activity> activityFactory = () => _timelineEntityFactory.Create<Activity>(timeline);
+            // StringValue3 of the timeline is passed as the first argument to GetEvents. Because
+            // this method is an iterator, nothing is fetched until enumeration starts, and
+            // OrderByDescending reads every event before the first one is yielded.
+            foreach (var activity in _office365CalenderService.GetEvents(timeline.StringValue3,
+                _credentials.Username,
+                _credentials.Password,
+                _credentials.ClientId, _credentials.ClientSecret, _credentials.TenantId,
+                groupFactory, activityFactory, _globalAppSettings.IsDebugOrDevelopment,
+                _ipe).OrderByDescending(a => a.EndTime))
+            {
+                yield return activity;
+            }
+        }
+    }
+}

@@ -1,0 +1,89 @@
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Helpers;
+using ManicTime.Office365Calendar;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    /// <summary>
+    /// Loads calendar events for the day view on a background work item and reports each timeline
+    /// separately through the callback.
+    /// </summary>
+    public class ExchangeCalendarDayViewLoader: IDayViewLoader
+    {
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
+        private readonly Office365Credentials _credentials;
+        private readonly Office365CalendarService _office365CalenderService;
+        private readonly IPE _ipe;
+        private readonly GlobalAppSettings _globalAppSettings;
+
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory,
+            Office365Credentials credentials,
+            Office365CalendarService office365CalenderService,
+            IPE iIpe,
+            GlobalAppSettings globalAppSettings)
+        {
+            _timelineEntityFactory = timelineEntityFactory;
+            _credentials = credentials;
+            _office365CalenderService = office365CalenderService;
+            _ipe = iIpe;
+            _globalAppSettings = globalAppSettings;
+        }
+
+        /// <summary>
+        /// fromLocalTime and toLocalTime are not passed on, so the result is not limited to the
+        /// requested day. The timestamp values in the dictionary are never read.
+        /// </summary>
+        public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+        {
+            ThreadHelper.QueueUserWorkItem(() =>
+            {
+                try
+                {
+                    // The keys are copied into a list so the loop does not enumerate the caller's
+                    // dictionary directly.
+                    var timelines = new List<Timeline>(timelinesWithTimestamps.Keys);
+                    foreach (var timeline in timelines)
+                    {
+                        Func<Group> groupFactory = () => _timelineEntityFactory.Create<Group>(timeline);
+                        Func<Activity> activityFactory = () => _timelineEntityFactory.Create<Activity>(timeline);
+
+                        // ToArray forces the remote fetch here, inside the try, so a failure is
+                        // caught below and not thrown later when the result is read.
+                        var activities = _office365CalenderService.GetEvents(
+                            timeline.StringValue3,
+                            _credentials.Username,
+                            _credentials.Password,
+                            _credentials.ClientId, _credentials.ClientSecret, _credentials.TenantId,
+                            groupFactory, activityFactory,
+                            _globalAppSettings.IsDebugOrDevelopment, _ipe).ToArray();
+
+                        var result = new DayViewLoadResult(activities, new Folder[0], null);
+
+                        // onLoadComplete runs once per timeline on the worker thread, each time
+                        // with a dictionary holding just that timeline.
+                        onLoadComplete(new Dictionary<Timeline, DayViewLoadResult>()
+                        {
+                            { timeline, result }
+                        }, null);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // On any failure every timeline gets a null result along with the exception,
+                    // including timelines that were already reported successfully.
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(t => t, t => (DayViewLoadResult)null), ex);
+                }
+            });
+        }
+    }
+}
