@@ -141,7 +141,7 @@ namespace Finkit.ManicTime.Client
     /// Does the host's part: builds the container with the host services, runs every plug-in's
     /// configurators and constructs every [Plugin] class.
     /// </summary>
-    public class PluginLoader
+    public class PluginLoader : IDisposable
     {
         private readonly string dataDir;
 
@@ -191,6 +191,12 @@ namespace Finkit.ManicTime.Client
                     Plugins.Add(Create(type, context, Services));
             DocumentRetreivers = Services.GetServices<IDocumentRetreiver>()
                 .OrderBy(r => r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? 0).ToArray();
+        }
+
+        public void Dispose()
+        {
+            foreach (var plugin in Plugins.OfType<IDisposable>())
+                plugin.Dispose();
         }
 
         private static IEnumerable<Type> GetTypes(Assembly assembly)

@@ -15,8 +15,8 @@ if (args.Length < 2)
     return 2;
 }
 
-var loader = new PluginLoader(Path.GetFullPath(args[0]));
-loader.Load(new[] { "Plugins.Acrobat" }.Select(Assembly.Load).ToArray());
+using var loader = new PluginLoader(Path.GetFullPath(args[0]));
+loader.Load(new[] { "Plugins.Acrobat", "Plugins.CustomTitle" }.Select(Assembly.Load).ToArray());
 Console.WriteLine("source types: " + string.Join(", ", loader.Registry.SourceTypes.Keys));
 Console.WriteLine("timeline types: " + string.Join(", ", loader.Registry.TimelineTypes.Keys));
 Console.WriteLine("document retrievers: " + string.Join(", ", loader.DocumentRetreivers.Select(r => r.GetType().Name)));
