@@ -8,6 +8,7 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using ManicTime.Office365Calendar;
 
@@ -37,8 +38,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             _globalAppSettings = globalAppSettings;
         }
         /// <summary>
-        /// startDate, endDate, query and defaultNodeBehavior are ignored; the whole result of
-        /// GetEvents is returned for any range.
+        /// Days are walked from endDate down to startDate, each fetched for its own day; query and
+        /// defaultNodeBehavior are ignored.
         /// </summary>
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
         {
@@ -46,17 +47,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // timeline.
             Func<Group> groupFactory = () => _timelineEntityFactory.Create<Group>(timeline);
             Func<Activity> activityFactory = () => _timelineEntityFactory.Create<Activity>(timeline);
-            // StringValue3 of the timeline is passed as the first argument to GetEvents. Because
-            // this method is an iterator, nothing is fetched until enumeration starts, and
-            // OrderByDescending reads every event before the first one is yielded.
-            foreach (var activity in _office365CalenderService.GetEvents(timeline.StringValue3,
-                _credentials.Username,
-                _credentials.Password,
-                _credentials.ClientId, _credentials.ClientSecret, _credentials.TenantId,
-                groupFactory, activityFactory, _globalAppSettings.IsDebugOrDevelopment,
-                _ipe).OrderByDescending(a => a.EndTime))
+            var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
+            // Because this method is an iterator, nothing is fetched until enumeration starts, and
+            // OrderByDescending reads every event of a day before its first one is yielded.
+            for (var day = endDate; day >= startDate; day--)
             {
-                yield return activity;
+                foreach (var activity in ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline,
+                    groupFactory, activityFactory,
+                    day.AsStartDateTime(dayStartShift), day.AsEndDateTime(dayStartShift),
+                    _office365CalenderService, _ipe.Decrypt, dayStartShift).OrderByDescending(a => a.EndTime))
+                {
+                    yield return activity;
+                }
             }
         }
     }

@@ -6,6 +6,7 @@ using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using System;
@@ -40,8 +41,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         }
 
         /// <summary>
-        /// fromLocalTime and toLocalTime are not passed on, so the result is not limited to the
-        /// requested day. The timestamp values in the dictionary are never read.
+        /// The result is limited to fromLocalTime..toLocalTime. The timestamp values in the
+        /// dictionary are never read.
         /// </summary>
         public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
         {
@@ -57,15 +58,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         Func<Group> groupFactory = () => _timelineEntityFactory.Create<Group>(timeline);
                         Func<Activity> activityFactory = () => _timelineEntityFactory.Create<Activity>(timeline);
 
-                        // ToArray forces the remote fetch here, inside the try, so a failure is
-                        // caught below and not thrown later when the result is read.
-                        var activities = _office365CalenderService.GetEvents(
-                            timeline.StringValue3,
-                            _credentials.Username,
-                            _credentials.Password,
-                            _credentials.ClientId, _credentials.ClientSecret, _credentials.TenantId,
+                        // GetEvents returns an array, so the remote fetch happens here, inside the
+                        // try, and a failure is caught below and not thrown later when the result is read.
+                        var activities = ExchangeCalendarImporter.GetEvents(
+                            (ExchangeCalendarTimeline)timeline,
                             groupFactory, activityFactory,
-                            _globalAppSettings.IsDebugOrDevelopment, _ipe).ToArray();
+                            fromLocalTime, toLocalTime,
+                            _office365CalenderService,
+                            _ipe.Decrypt,
+                            _globalAppSettings.GetSnapshot().GetDayStartShift());
 
                         var result = new DayViewLoadResult(activities, new Folder[0], null);
 

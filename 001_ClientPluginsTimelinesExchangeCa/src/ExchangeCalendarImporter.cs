@@ -181,8 +181,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     if (!calendarItemResponseItem.IsAllDayEvent)
                     {
                         // Clips a timed event to the range. For example, 08:00–10:00 viewed from
-                        // 09:00 becomes 09:00–10:00. An event wholly outside the range is not
-                        // dropped here; it ends up with start later than end.
+                        // 09:00 becomes 09:00–10:00. An event wholly outside the range is dropped,
+                        // as the token path drops it.
+                        if (calendarItemResponseItem.End.ToLocalTime() <= from || calendarItemResponseItem.Start.ToLocalTime() >= to)
+                            continue;
                         activity.StartTime = @from.CompareTo(calendarItemResponseItem.Start.ToLocalTime()) >= 0
                             ? from
                             : calendarItemResponseItem.Start.ToLocalTime();

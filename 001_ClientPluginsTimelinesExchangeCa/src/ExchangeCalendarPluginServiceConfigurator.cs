@@ -1,10 +1,10 @@
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
-using Office365CalendarService = ManicTime.Office365Calendar.Office365CalendarService;
+using Office365CalendarService = ClientPlugins.Timelines.ExchangeCalendar.Office365CalendarService;
 
-using Office365Authentication = ManicTime.Office365Calendar.Office365Authentication;
+using Office365Authentication = ClientPlugins.Timelines.ExchangeCalendar.Office365Authentication;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
-using Office365Credentials = ManicTime.Office365Calendar.Office365Credentials;
+using Office365Credentials = ClientPlugins.Timelines.ExchangeCalendar.Office365Credentials;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
