@@ -1,12 +1,14 @@
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using ManicTime;
+using ManicTime.GoogleCalendar;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 
 /// <summary>
-/// Registers this plugin's services; all are singletons, so they are shared across every timeline
-/// of this type.
+/// Registers this plugin's services; all but the add-timeline page are singletons, so they are
+/// shared across every timeline of this type, and each page starts fresh.
 /// </summary>
 public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
 {
@@ -25,5 +27,6 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
         services.AddSingleton<GoogleCalendarActivityFetcher>();
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarImporter>();
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

@@ -16,7 +16,7 @@ if (args.Length < 2)
 }
 
 using var loader = new PluginLoader(Path.GetFullPath(args[0]));
-loader.Load(new[] { "ClientPlugins.Timelines.ExchangeCalendar", "Plugins.Acrobat", "Plugins.CustomTitle" }.Select(Assembly.Load).ToArray());
+loader.Load(new[] { "ClientPlugins.Timelines.ExchangeCalendar", "ClientPlugins.Timelines.GoogleCalendar", "Plugins.Acrobat", "Plugins.CustomTitle" }.Select(Assembly.Load).ToArray());
 Console.WriteLine("source types: " + string.Join(", ", loader.Registry.SourceTypes.Keys));
 Console.WriteLine("timeline types: " + string.Join(", ", loader.Registry.TimelineTypes.Keys));
 Console.WriteLine("document retrievers: " + string.Join(", ", loader.DocumentRetreivers.Select(r => r.GetType().Name)));

@@ -11,6 +11,7 @@ using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
+using ManicTime.GoogleCalendar;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {
@@ -225,14 +226,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				return false;
 
 			var timeline = this.State.EditedTimeline == null
-				? (GoogleCalendarTimeline)timelineFactory.Create("GoogleCalendar", string.Empty)
+				? (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, string.Empty)
 				: (GoogleCalendarTimeline)State.EditedTimeline;
 
 			// Source fields and key are set only on creation; editing keeps the key the existing
 			// calendar access was stored under.
 			if (this.State.EditedTimeline == null)
 			{
-				timeline.SourceTypeName = "GoogleCalendar";
+				timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
 				timeline.SourceAddress = string.Empty;
 				timeline.TimelineKey = this.userId;
 			}
