@@ -288,8 +288,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					var olName = olFolder.GetType().InvokeMember("Name", System.Reflection.BindingFlags.GetProperty, null, olFolder, System.Array.Empty<object>());
 					// Only folders whose default item type is 1 are listed.
 					if ((int)olType == 1) {
-						var olUrl = olFolder.GetType().InvokeMember("StoreId", System.Reflection.BindingFlags.GetProperty, null, olFolder, System.Array.Empty<object>());
-						// The id stored is StoreId, not the folder's own entry id.
+						var olUrl = olFolder.GetType().InvokeMember("EntryID", System.Reflection.BindingFlags.GetProperty, null, olFolder, System.Array.Empty<object>());
+						// The id stored is the folder's own entry id, which GetFolderFromID opens.
 						calendarFolders.Add(new OutlookCalendarFolder { Name = string.IsNullOrEmpty(shiftName) ? olName.ToString() : shiftName + "/" + (olName != null ? olName.ToString() : null), Id = olUrl.ToString() });
 					}
 					// Shared calendar will ahve item type 1 and folders = null, so next will throw null exception

@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -8,9 +9,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 		public void ConfigureServices(IServiceCollection services)
 		{
 			// Registered as singletons, so every consumer shares one loader and one fetcher for
-			// the app's lifetime.
+			// the app's lifetime; the add-timeline page is transient, so each one starts fresh.
 			ServiceCollectionServiceExtensions.AddSingleton<OutlookCalendarDayViewLoader>(services);
 			ServiceCollectionServiceExtensions.AddSingleton<OutlookCalendarActivityFetcher>(services);
+			ServiceCollectionServiceExtensions.AddTransient<AddOutlookCalendarSourceTimelineViewModel>(services);
 		}
 	}
 }

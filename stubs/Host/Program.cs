@@ -16,7 +16,7 @@ if (args.Length < 2)
 }
 
 using var loader = new PluginLoader(Path.GetFullPath(args[0]));
-loader.Load(new[] { "ClientPlugins.Timelines.ExchangeCalendar", "ClientPlugins.Timelines.GoogleCalendar", "Plugins.Acrobat", "Plugins.CustomTitle" }.Select(Assembly.Load).ToArray());
+loader.Load(new[] { "ClientPlugins.Timelines.ExchangeCalendar", "ClientPlugins.Timelines.GoogleCalendar", "ClientPlugins.Timelines.OutlookCalendar", "Plugins.Acrobat", "Plugins.CustomTitle" }.Select(Assembly.Load).ToArray());
 Console.WriteLine("source types: " + string.Join(", ", loader.Registry.SourceTypes.Keys));
 Console.WriteLine("timeline types: " + string.Join(", ", loader.Registry.TimelineTypes.Keys));
 Console.WriteLine("document retrievers: " + string.Join(", ", loader.DocumentRetreivers.Select(r => r.GetType().Name)));
@@ -40,7 +40,7 @@ switch (args[1])
             if (!done.Task.Wait(TimeSpan.FromMinutes(1)))
                 Console.WriteLine("  error: no answer");
             else if (done.Task.Result.Item2 != null)
-                Console.WriteLine("  error: " + done.Task.Result.Item2.Message);
+                Console.WriteLine("  error: " + done.Task.Result.Item2.Message.Split('\n')[0]);
             else
                 Print(done.Task.Result.Item1.Events);
         }
@@ -58,7 +58,7 @@ switch (args[1])
                 }
                 catch (Exception exception)
                 {
-                    Console.WriteLine("  error: " + exception.Message);
+                    Console.WriteLine("  error: " + exception.Message.Split('\n')[0]);
                 }
         }
         break;

@@ -227,9 +227,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 if (State.EditedTimeline == null)
                 {
                     timeline = (OutlookCalendarTimeline)timelineFactory.Create(
-                        "OutlookCalendarTimelineDefinition",
-                        "OutlookCalendarTimelineDefinition");
-                    timeline.SourceTypeName = "OutlookCalendarTimelineDefinition";
+                        OutlookCalendarPlugin.TimelineTypeName,
+                        OutlookCalendarPlugin.SourceTypeName);
+                    timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
                 }
                 else
                 {
