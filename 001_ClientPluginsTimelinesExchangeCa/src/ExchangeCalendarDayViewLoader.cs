@@ -53,6 +53,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // The keys are copied into a list so the loop does not enumerate the caller's
                     // dictionary directly.
                     var timelines = new List<Timeline>(timelinesWithTimestamps.Keys);
+                    // The settings file is read once for all timelines of this load.
+                    var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
                     foreach (var timeline in timelines)
                     {
                         Func<Group> groupFactory = () => _timelineEntityFactory.Create<Group>(timeline);
@@ -66,7 +68,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                             fromLocalTime, toLocalTime,
                             _office365CalenderService,
                             _ipe.Decrypt,
-                            _globalAppSettings.GetSnapshot().GetDayStartShift());
+                            dayStartShift);
 
                         var result = new DayViewLoadResult(activities, new Folder[0], null);
 
