@@ -76,6 +76,8 @@ public static class CalendarServer
     private static IEnumerable<JsonNode> Overlapping(JsonNode events, DateTime from, DateTime to, Func<JsonNode, (DateTime Start, DateTime End)> times) =>
         events.AsArray().Where(e => times(e).End > from && times(e).Start < to);
 
+    private static (DateTime Start, DateTime End) MailboxEventTimes(JsonNode e) => (Time((string)e["start"]), Time((string)e["end"]));
+
     private static string Graph(string path, HttpListenerRequest request, JsonNode data)
     {
         if (path == "me/mailboxSettings")
@@ -83,7 +85,7 @@ public static class CalendarServer
         if (path != "me/calendarView")
             return null;
         var events = Overlapping(data["events"], Time(request.QueryString["startDateTime"]), Time(request.QueryString["endDateTime"]),
-            e => (Time((string)e["start"]), Time((string)e["end"])));
+            MailboxEventTimes);
         return new JsonObject
         {
             ["value"] = new JsonArray(events.Select(e => (JsonNode)new JsonObject
@@ -103,7 +105,7 @@ public static class CalendarServer
     {
         var view = soap.Descendants(Messages + "CalendarView").Single();
         var events = Overlapping(data["events"], Time((string)view.Attribute("StartDate")), Time((string)view.Attribute("EndDate")),
-            e => (Time((string)e["start"]), Time((string)e["end"])));
+            MailboxEventTimes);
         string Utc(JsonNode time) => XmlConvert.ToString(Time((string)time), XmlDateTimeSerializationMode.Utc);
         var items = events.Select(e => new XElement(Types + "CalendarItem",
             new XElement(Types + "ItemId", new XAttribute("Id", (string)e["id"])),
