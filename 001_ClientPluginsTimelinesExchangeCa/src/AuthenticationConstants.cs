@@ -6,7 +6,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// Scopes requested for every token, interactive and silent, so a cached token must already
         /// cover them.
         /// </summary>
-        public static string[] GraphScopes = { "Calendars.Read" };
+        public static string[] GraphScopes = { "Calendars.Read", "MailboxSettings.Read" };
 
         public const string ClientId = "00000000-0000-0000-0000-000000000000";
         public const string ReplyUri = "http://localhost";

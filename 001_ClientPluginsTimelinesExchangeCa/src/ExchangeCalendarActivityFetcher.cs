@@ -47,12 +47,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // timeline.
             Func<Group> groupFactory = () => _timelineEntityFactory.Create<Group>(timeline);
             Func<Activity> activityFactory = () => _timelineEntityFactory.Create<Activity>(timeline);
+            var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+            if (exchangeTimeline.AccessToken != null)
+                _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
             var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
             // Because this method is an iterator, nothing is fetched until enumeration starts, and
             // OrderByDescending reads every event of a day before its first one is yielded.
             for (var day = endDate; day >= startDate; day--)
             {
-                foreach (var activity in ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline,
+                foreach (var activity in ExchangeCalendarImporter.GetEvents(exchangeTimeline,
                     groupFactory, activityFactory,
                     day.AsStartDateTime(dayStartShift), day.AsEndDateTime(dayStartShift),
                     _office365CalenderService, _ipe.Decrypt, dayStartShift).OrderByDescending(a => a.EndTime))

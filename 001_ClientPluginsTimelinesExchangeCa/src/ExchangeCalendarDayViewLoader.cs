@@ -59,11 +59,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     {
                         Func<Group> groupFactory = () => _timelineEntityFactory.Create<Group>(timeline);
                         Func<Activity> activityFactory = () => _timelineEntityFactory.Create<Activity>(timeline);
+                        var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+                        if (exchangeTimeline.AccessToken != null)
+                            _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
 
                         // GetEvents returns an array, so the remote fetch happens here, inside the
                         // try, and a failure is caught below and not thrown later when the result is read.
                         var activities = ExchangeCalendarImporter.GetEvents(
-                            (ExchangeCalendarTimeline)timeline,
+                            exchangeTimeline,
                             groupFactory, activityFactory,
                             fromLocalTime, toLocalTime,
                             _office365CalenderService,

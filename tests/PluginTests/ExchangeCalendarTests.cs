@@ -40,8 +40,6 @@ public class ExchangeCalendarTests
             timeline.AccessToken = accessToken;
             timeline.ValidUntilUtc = "2099-01-01T00:00:00Z";
             timeline.SerializedTokenCache = Array.Empty<int>();
-            // Editing the timeline sets the plug-in's credentials from it.
-            ((Office365Credentials)loader.Services.GetService(typeof(Office365Credentials))).SetGlobalCredentialsFromTimelineOptions(timeline);
         }
         return timeline;
     }
