@@ -66,6 +66,8 @@ switch (args[1])
         for (string line; (line = Console.In.ReadLine()) != null;)
         {
             var parts = line.Split('\t');
+            if (parts.Length < 2)
+                continue;
             var application = new ApplicationInfo { ProcessName = parts[0], ProcessId = int.Parse(parts[1]), WindowTitle = parts.ElementAtOrDefault(2) ?? "" };
             var document = loader.DocumentRetreivers.Select(r => r.GetDocument(application)).FirstOrDefault(d => d != null);
             Console.WriteLine(document == null
