@@ -77,25 +77,34 @@ public class CustomTitleTests
     public void JumpListGivesTheFullPathNewestFirstAndTheWindowIsCached()
     {
         var appData = TestData.NewFolder();
+        var configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData);
         var jumpListDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Recent", "AutomaticDestinations");
         Directory.CreateDirectory(jumpListDir);
-        var jumpListFile = Path.Combine(jumpListDir, "1b4dd67f29cb1962.automaticDestinations-ms");
-        File.WriteAllText(jumpListFile, "2026-12-01T10:00:00\tC:\\Old\\report.docx\n2026-12-02T10:00:00\tC:\\Docs\\report.docx\n");
-        var dataDir = TestData.NewFolder();
-        File.WriteAllText(Path.Combine(dataDir, "settings.json"), "{\"\": true}");
-        WriteRules(LocalRules(dataDir), "winword\t(.*) - Word");
-        using var loader = TestData.Load(dataDir, "Plugins.CustomTitle");
-        var report = Window("WINWORD", "report.docx - Word");
+        var jumpListFile = Path.Combine(jumpListDir, Guid.NewGuid().ToString("N") + ".automaticDestinations-ms");
+        try
+        {
+            File.WriteAllText(jumpListFile, "2026-12-01T10:00:00\tC:\\Old\\report.docx\n2026-12-02T10:00:00\tC:\\Docs\\report.docx\n");
+            var dataDir = TestData.NewFolder();
+            File.WriteAllText(Path.Combine(dataDir, "settings.json"), "{\"\": true}");
+            WriteRules(LocalRules(dataDir), "winword\t(.*) - Word");
+            using var loader = TestData.Load(dataDir, "Plugins.CustomTitle");
+            var report = Window("WINWORD", "report.docx - Word");
 
-        Assert.Equal(@"C:\Docs\report.docx", Lookup(loader, report).DocumentName);
+            Assert.Equal(@"C:\Docs\report.docx", Lookup(loader, report).DocumentName);
 
-        File.WriteAllText(jumpListFile, "2026-12-03T10:00:00\tC:\\New\\report.docx\n2026-12-03T11:00:00\tC:\\New\\notes-v2.docx\n");
-        File.SetLastWriteTimeUtc(jumpListFile, DateTime.UtcNow.AddMinutes(1));
-        Assert.Equal(@"C:\Docs\report.docx", Lookup(loader, report).DocumentName);
-        Assert.Equal(@"C:\New\notes-v2.docx", Lookup(loader, Window("WINWORD", "notes - Word")).DocumentName);
-        // A whole file name not in the jump list yet keeps its name and is asked again.
-        Assert.Equal("plan.docx", Lookup(loader, Window("WINWORD", "plan.docx - Word")).DocumentName);
+            File.WriteAllText(jumpListFile, "2026-12-03T10:00:00\tC:\\New\\report.docx\n2026-12-03T11:00:00\tC:\\New\\notes-v2.docx\n");
+            File.SetLastWriteTimeUtc(jumpListFile, DateTime.UtcNow.AddMinutes(1));
+            Assert.Equal(@"C:\Docs\report.docx", Lookup(loader, report).DocumentName);
+            Assert.Equal(@"C:\New\notes-v2.docx", Lookup(loader, Window("WINWORD", "notes - Word")).DocumentName);
+            // A whole file name not in the jump list yet keeps its name and is asked again.
+            Assert.Equal("plan.docx", Lookup(loader, Window("WINWORD", "plan.docx - Word")).DocumentName);
+        }
+        finally
+        {
+            File.Delete(jumpListFile);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+        }
     }
 
     public static TheoryData<string, string, string, string> RuleCases => new()
