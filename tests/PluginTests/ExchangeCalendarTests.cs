@@ -3,6 +3,7 @@ using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Finkit.ManicTime.Activities;
 using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using static PluginTests.CalendarServerFixture;
@@ -96,6 +97,20 @@ public class ExchangeCalendarTests
         Assert.IsType<ExchangeCalendarActivityFetcher>(registry.ActivityFetchers[name]);
         Assert.IsType<AddExchangeCalendarSourceTimelineViewModel>(registry.AddTimelineViewModelFactories[name]());
         Assert.IsType<SingleGroupActivity>(registry.Create<Activity>(NewTimeline()));
+    }
+
+    [Fact]
+    public void EditPageShowsTheStoredIntervalInMinutesAsTheDefaultIs()
+    {
+        var page = (AddExchangeCalendarSourceTimelineViewModel)loader.Registry.AddTimelineViewModelFactories[ExchangeCalendarLoaderPluginConstants.SourceTypeName]();
+        Assert.Equal("15", page.UpdateInterval);
+        var timeline = NewTimeline();
+        timeline.UpdateInterval = TimeSpan.FromMinutes(30);
+        page.State = new TimelineEditorWizardState { EditedTimeline = timeline };
+
+        page.OnViewLoaded(false);
+
+        Assert.Equal("30", page.UpdateInterval);
     }
 
     [Fact]

@@ -27,7 +27,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     : (ExchangeCalendarTimeline)State.EditedTimeline;
 
                 timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["TIMNAME_Exchange_Calendar"];
-                timeline.UpdateInterval = TimeSpan.FromSeconds(int.Parse(UpdateInterval));
+                timeline.UpdateInterval = TimeSpan.FromMinutes(int.Parse(UpdateInterval));
                 timeline.Color = getColor();
                 timeline.AccessToken = _credentials.AccessToken;
                 timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_credentials.ValidUntilUtc);

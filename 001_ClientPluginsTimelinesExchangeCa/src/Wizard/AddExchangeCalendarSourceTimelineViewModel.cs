@@ -226,9 +226,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 }
 
                 _isGalacticalService = true;
-                // The interval is shown in seconds, for example an interval of 15 minutes is shown
-                // as "900".
-                UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
+                // The interval is shown in minutes, as the default and the fallback are, for
+                // example an interval of 15 minutes is shown as "15".
+                UpdateInterval = State.EditedTimeline.UpdateInterval.TotalMinutes.ToString();
 
                 // On edit the connection is checked straight away, so the status and any error
                 // appear without the user pressing the button.
