@@ -48,6 +48,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             ThreadHelper.QueueUserWorkItem(() =>
             {
+                var reported = new HashSet<Timeline>();
                 try
                 {
                     // The keys are copied into a list so the loop does not enumerate the caller's
@@ -77,6 +78,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                         // onLoadComplete runs once per timeline on the worker thread, each time
                         // with a dictionary holding just that timeline.
+                        reported.Add(timeline);
                         onLoadComplete(new Dictionary<Timeline, DayViewLoadResult>()
                         {
                             { timeline, result }
@@ -85,9 +87,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 }
                 catch (Exception ex)
                 {
-                    // On any failure every timeline gets a null result along with the exception,
-                    // including timelines that were already reported successfully.
-                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(t => t, t => (DayViewLoadResult)null), ex);
+                    // On any failure the timelines not yet reported get a null result along with
+                    // the exception; those already reported keep their results.
+                    onLoadComplete(timelinesWithTimestamps.Keys.Where(t => !reported.Contains(t)).ToDictionary(t => t, t => (DayViewLoadResult)null), ex);
                 }
             });
         }

@@ -81,7 +81,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // fails with MsalUiRequiredException, which falls back to interactive sign-in
                     // below.
                     var authenticationResult = await app.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
-                                                        .ExecuteAsync();
+                                                        .ExecuteAsync(cancellationToken);
                     o365Credentials.SetGlobalCredentials(authenticationResult, serializedTokenCache, TokenCacheFormat);
                     app = null;
                 }

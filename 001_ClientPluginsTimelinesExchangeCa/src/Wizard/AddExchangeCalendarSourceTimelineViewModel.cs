@@ -322,10 +322,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         protected override void OnCancel()
         {
             // When no check is running this does nothing at all, including not closing the page.
-            if (cancelSource != null) 
+            // Read once: a check ending on a pool thread may clear the field meanwhile.
+            var source = cancelSource;
+            if (source != null) 
             {
-                cancelSource.Cancel();
-                cancelSource.Dispose();
+                source.Cancel();
+                source.Dispose();
                 OnCloseRequested(MessageButtons.Cancel);
             }
         }
