@@ -1,6 +1,7 @@
 using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.DayStartShifting;
@@ -82,6 +83,25 @@ public class GoogleCalendarTests
 
         Assert.Equal("sample-google-token", credential.Token.AccessToken);
         Assert.Equal(new[] { ("work", "Work"), ("home", "Home") }, calendars.Select(c => (c.Id, c.Name)));
+    }
+
+    [Fact]
+    public void EditPageWithARevokedSignInShowsTheErrorInsteadOfThrowing()
+    {
+        // A stored sign-in whose access the server no longer takes, with no refresh token.
+        File.WriteAllText(Path.Combine(contentDir, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-revoked"),
+            "{\"access_token\":\"revoked\",\"token_type\":\"Bearer\",\"expires_in\":3153600000,\"IssuedUtc\":\"2026-01-01T00:00:00Z\"}");
+        var timeline = NewTimeline("work");
+        timeline.TimelineKey = "revoked";
+        var page = (AddGoogleCalendarTimelineViewModel)loader.Registry.AddTimelineViewModelFactories[GoogleCalendarPlugin.SourceTypeName]();
+        page.State = new TimelineEditorWizardState { EditedTimeline = timeline };
+
+        page.OnViewLoaded(false);
+
+        Assert.True(SpinWait.SpinUntil(() => page.Error != null, TimeSpan.FromSeconds(30)));
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, Assert.IsType<Google.GoogleApiException>(page.Error).HttpStatusCode);
+        Assert.False(page.ConnectionSuccessful);
+        Assert.Null(page.CalendarList);
     }
 
     [Fact]

@@ -152,7 +152,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName)
 					? Translation.Current["Wizard.Steps.GoogleCalendarTimeline.Title"]
 					: State.EditedTimeline.DisplayName;
-				await this.LoadCalendarList();
+				// A failed load (service unreachable, access revoked) shows through Error, as
+				// after a sign-in.
+				try
+				{
+					await this.LoadCalendarList();
+				}
+				catch (Exception e)
+				{
+					this.Error = e;
+				}
 			}
 			// Sign-in is offered only for new timelines; an edited one keeps its existing account.
 			AuthorizeCommand.CanExecute = isNewTimeline;
@@ -240,9 +249,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 			timeline.DisplayName = !string.IsNullOrEmpty(this.Title) ? this.Title : Translation.Current["Wizard.Steps.GoogleCalendarTimeline.Title"];
 			timeline.UpdateInterval = TimeSpan.FromMinutes(1);
-			var calendars = this.CalendarList.Where(l => l.IsChecked).ToArray();
-			// At least one calendar must be ticked; otherwise the page stays open, the error is
-			// shown and the status area is re-shown because it was hidden above.
+			var calendars = (this.CalendarList ?? new GoogleCalendarListItem[0]).Where(l => l.IsChecked).ToArray();
+			// At least one calendar must be ticked (none is when the list failed to load);
+			// otherwise the page stays open, the error is shown and the status area is re-shown
+			// because it was hidden above.
 			if (!calendars.Any())
 			{
 				this.Error = new ArgumentException("Wizard.Steps.GoogleCalendarTimeline.NothingSelected");
