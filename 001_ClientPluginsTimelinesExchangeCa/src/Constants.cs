@@ -1,7 +1,7 @@
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
     /// <summary>
-    /// The keys of <see cref="ExchangeCalendarTimeline"/>'s properties; each equals the literal its setter writes.
+    /// The keys of <see cref="ExchangeCalendarTimeline"/>'s properties, as stored timelines hold them.
     /// </summary>
     public static class Constants
     {

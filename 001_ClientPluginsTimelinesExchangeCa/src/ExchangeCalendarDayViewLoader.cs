@@ -30,13 +30,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
             Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _ipe = iIpe;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 

@@ -108,18 +108,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 var eventSubject = calendarItem.Subject;
                 var location = $"{(string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? "" : $" [{calendarItem.Location.DisplayName}]")}";
-                // Categories are shown under the label "Invited". The cast assumes the collection
-                // is a List<object>.
-                var invitedAttendees = calendarItem.Categories is not null && calendarItem.Categories.Count > 0 ? $" (Invited: {string.Join(", ", (List<object>)calendarItem.Categories)})" : "";
+                // Categories are shown under the label "Invited".
+                var invitedAttendees = calendarItem.Categories is not null && calendarItem.Categories.Count > 0 ? $" (Invited: {string.Join(", ", calendarItem.Categories)})" : "";
                 activity.DisplayName = eventSubject + location + invitedAttendees;
-                var pluginActivityDisplayText = eventSubject;
 
                 activity.DetailsDescription =
-                    ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, pluginActivityDisplayText);
+                    ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, eventSubject);
                 activity.Group = group;
                 activity.TooltipDescription =
                     ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName,
-                        pluginActivityDisplayText);
+                        eventSubject);
 
                 
 
@@ -169,14 +167,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     var location = $"{(string.IsNullOrEmpty(calendarItemResponseItem.Location) ? "" : $" [{calendarItemResponseItem.Location}]")}";
                     var invitedAttendees = calendarItemResponseItem.Categories is null || calendarItemResponseItem.Categories.Length == 0 ? "" : $" (Invited: {string.Join(", ", calendarItemResponseItem.Categories)})";
                     activity.DisplayName = eventSubject + location + invitedAttendees;
-                    var pluginActivityDisplayText = eventSubject;
 
                     activity.DetailsDescription =
-                        ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, pluginActivityDisplayText);
+                        ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, eventSubject);
                     activity.Group = group;
                     activity.TooltipDescription =
                         ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName,
-                            pluginActivityDisplayText);
+                            eventSubject);
 
                     if (!calendarItemResponseItem.IsAllDayEvent)
                     {
@@ -185,7 +182,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         // as the token path drops it.
                         if (calendarItemResponseItem.End.ToLocalTime() <= from || calendarItemResponseItem.Start.ToLocalTime() >= to)
                             continue;
-                        activity.StartTime = @from.CompareTo(calendarItemResponseItem.Start.ToLocalTime()) >= 0
+                        activity.StartTime = from.CompareTo(calendarItemResponseItem.Start.ToLocalTime()) >= 0
                             ? from
                             : calendarItemResponseItem.Start.ToLocalTime();
                         activity.EndTime = to.CompareTo(calendarItemResponseItem.End.ToLocalTime()) <= 0

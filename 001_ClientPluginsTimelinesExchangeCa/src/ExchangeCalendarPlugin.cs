@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             sourceTypeRegistry.RegisterSourceType(new SourceType(ExchangeCalendarLoaderPluginConstants.SourceTypeName, () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.PluginName") , 50)
                 .WithHelpTopic(WebTopics.HelpAddExchangeTimeline)
                 .WithIcon32Path( @".\Assets\32.png")
-                .WithGetDescription(() => translator.GetTranslation(ExchangeCalendarPlugin.NameTranslationKey)));
+                .WithGetDescription(() => translator.GetTranslation(NameTranslationKey)));
 
             sourceTypeRegistry.RegisterActivityFetcher(ExchangeCalendarLoaderPluginConstants.SourceTypeName, exchangeCalendarActivityFetcher);
         }

@@ -14,9 +14,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public int Color
         {
             get => GetPropertyValueOrDefault<int>(Constants.Color);
-            // Getters read through Constants keys but setters write literal names, so each literal
-            // must match its constant or a stored value won't be read back.
-            set => this.Properties["Color"] = value;
+            set => this.Properties[Constants.Color] = value;
         }
 
         #endregion
@@ -26,7 +24,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public string AccessToken
         {
             get => GetPropertyValueOrDefault<string>(Constants.AccessToken);
-            set => this.Properties["AccessToken"] = value;
+            set => this.Properties[Constants.AccessToken] = value;
         }
 
         /// <summary>
@@ -36,7 +34,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public int[] SerializedTokenCache
         {
             get => GetPropertyValueOrDefault<int[]>(Constants.SerializedTokenCache);
-            set => this.Properties["SerializedTokenCache"] = value;
+            set => this.Properties[Constants.SerializedTokenCache] = value;
         }
 
         /// <summary>
@@ -45,19 +43,19 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public string ValidUntilUtc
         {
             get => GetPropertyValueOrDefault<string>(Constants.ValidUntilUtc);
-            set => this.Properties["ValidUntilUtc"] = value;
+            set => this.Properties[Constants.ValidUntilUtc] = value;
         }
 
         public string SerializedTokenCacheFormat
         {
             get => GetPropertyValueOrDefault<string>(Constants.SerializedTokenCacheFormat);
-            set => this.Properties["SerializedTokenCacheFormat"] = value;
+            set => this.Properties[Constants.SerializedTokenCacheFormat] = value;
         }
 
         public string ExchangeCalendarId
         {
             get => GetPropertyValueOrDefault<string>(Constants.ExchangeCalendarId);
-            set => Properties["ExchangeCalendarId"] = value;
+            set => Properties[Constants.ExchangeCalendarId] = value;
         }
 
         #endregion

@@ -83,7 +83,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     var authenticationResult = await app.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
                                                         .ExecuteAsync(cancellationToken);
                     o365Credentials.SetGlobalCredentials(authenticationResult, serializedTokenCache, TokenCacheFormat);
-                    app = null;
                 }
             }
             catch (Exception ex)

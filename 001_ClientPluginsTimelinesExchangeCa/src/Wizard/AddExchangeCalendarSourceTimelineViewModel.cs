@@ -36,7 +36,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly Office365CalendarService _office365CalenderService;
         private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
-        private bool _isGalacticalService = false;
+        private bool _isExistingTimeline;
         private DelegateCommand _testConnectionCommand;
 
         private string _updateInterval;
@@ -178,7 +178,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             Office365Credentials credentials,
             Office365Authentication authentication,
             Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineFactory = timelineFactory;
@@ -186,7 +186,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             _credentials = credentials;
             _authentication = authentication;
             _office365CalenderService = office365CalenderService;
-            _ipe = iIpe;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
 
             Name = Translation.Current["BTN_Exchange_Calendar"];
@@ -225,7 +225,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     _credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
                 }
 
-                _isGalacticalService = true;
+                _isExistingTimeline = true;
                 // The interval is shown in minutes, as the default and the fallback are, for
                 // example an interval of 15 minutes is shown as "15".
                 UpdateInterval = State.EditedTimeline.UpdateInterval.TotalMinutes.ToString();
@@ -255,7 +255,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 // Clears the error and the status row before the check, so a failure from an
                 // earlier attempt is not shown while a new one runs.
-                await _authentication.RefreshTokenSilentlyAsync(!_isGalacticalService, cancelSource.Token).ConfigureAwait(false);
+                await _authentication.RefreshTokenSilentlyAsync(!_isExistingTimeline, cancelSource.Token).ConfigureAwait(false);
 
                 // Reading today's items checks that the calendar is readable, not only that
                 // sign-in worked; the start and end dates are both today's date.
