@@ -40,11 +40,10 @@ public class GoogleCalendarImporter
         Func<Activity> createActivity, DateTime from, DateTime to)
     {
         // Read once per calendar so the all-day range check uses the user's configured day start.
-        DayStartShift dayStart = DayStartShiftAppSettingsExtensions.GetDayStartShift(
-            globalAppSettings.GetSnapshot(null, false));
+        DayStartShift dayStart = globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
 
         Group group = createGroup();
-        ((TimelineEntity)group).SourceId = eventGroup.Id;
+        group.SourceId = eventGroup.Id;
         group.Color = eventGroup.Color;
         group.DisplayName = eventGroup.Title;
         // Display key mirrors the calendar title, so calendars with equal titles share a key.
@@ -64,17 +63,15 @@ public class GoogleCalendarImporter
         if (!calendarEvent.IsAllDay)
             return true;
 
-        return DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime.DateTime) <=
-               DayStartShiftAppSettingsExtensions.AsStartDate(from, (TimeSpan)dayStart)
-               && DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime.DateTime) >=
-               DayStartShiftAppSettingsExtensions.AsStartDate(to, (TimeSpan)dayStart);
+        return calendarEvent.StartTime.DateTime.FromUnshiftedDateTime() <= from.AsStartDate(dayStart)
+               && calendarEvent.EndTime.DateTime.FromUnshiftedDateTime() >= to.AsStartDate(dayStart);
     }
 
     private static Activity ToActivity(CalendarEvent calendarEvent, Group group, Func<Activity> createActivity,
         DateTime from, DateTime to)
     {
         Activity activity = createActivity();
-        ((TimelineEntity)activity).SourceId = $"{group.GroupId}{StringLookup.Lookup(26059)}{calendarEvent.Id}";
+        activity.SourceId = $"{group.GroupId}{StringLookup.Lookup(26059)}{calendarEvent.Id}";
         activity.DisplayName = calendarEvent.Summary + (!string.IsNullOrEmpty(calendarEvent.Location)
             ? StringLookup.Lookup(26199) + calendarEvent.Location + StringLookup.Lookup(26202)
             : "");

@@ -11,11 +11,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// </summary>
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
-            CultureInfo culture = null;
             object obj = value;
             if (value == null)
                 obj = string.Empty;
-            ValidationResult validationResult = new ValidationResult(true, culture);
+            ValidationResult validationResult = new ValidationResult(true, null);
             if (obj.ToString().Length == 0)
                 validationResult = new ValidationResult(false, StringLookup.Lookup(25927));
             return validationResult;

@@ -33,7 +33,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		/// credentials fetched here are later found again by that key when the timeline is edited.
 		/// </summary>
 		private readonly string userId = Guid.NewGuid().ToString();
-		private CancellationTokenSource loginCancellationToken;
+		private CancellationTokenSource loginCancellationSource;
 
 		public AddGoogleCalendarTimelineViewModel(
 			ITimelineFactory timelineFactory,
@@ -173,8 +173,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			{
 				this.IsRefreshing = true;
 				ShowCancelButton = true;
-				this.loginCancellationToken = new CancellationTokenSource();
-				await this.RetrieveCredentials(this.loginCancellationToken.Token);
+				this.loginCancellationSource = new CancellationTokenSource();
+				await this.RetrieveCredentials(this.loginCancellationSource.Token);
 			}
 			catch (OperationCanceledException)
 			{
@@ -189,7 +189,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			{
 				this.ShowCancelButton = false;
 				this.IsRefreshing = false;
-				this.loginCancellationToken = null;
+				this.loginCancellationSource = null;
 			}
 
 			// Runs even after a cancelled or failed sign-in, so any loading failure here goes
@@ -280,10 +280,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		{
 			// Only acts while a sign-in is in progress; the source is disposed here and
 			// DoAuthenticate clears the field afterwards.
-			if (this.loginCancellationToken != null)
+			if (this.loginCancellationSource != null)
 			{
-				this.loginCancellationToken.Cancel();
-				this.loginCancellationToken.Dispose();
+				this.loginCancellationSource.Cancel();
+				this.loginCancellationSource.Dispose();
 				base.OnCloseRequested(MessageButtons.Cancel);
 			}
 		}
