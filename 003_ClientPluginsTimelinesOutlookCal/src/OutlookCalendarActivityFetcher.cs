@@ -48,9 +48,9 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
                 outlookCalendarTimeline.UseCategories,
                 () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
                 () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
-                WindowsDayStartShiftHelper.AsStartDateTime(day, (TimeSpan)dayStartShift),
-                WindowsDayStartShiftHelper.AsEndDateTime(day, (TimeSpan)dayStartShift),
-                (TimeSpan)dayStartShift);
+                day.AsStartDateTime(dayStartShift),
+                day.AsEndDateTime(dayStartShift),
+                dayStartShift);
 
             // Within a day, activities are sorted by end time, latest first, to match the
             // newest-first order across days.

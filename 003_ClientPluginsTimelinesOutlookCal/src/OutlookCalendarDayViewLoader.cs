@@ -52,7 +52,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                         () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
                                         fromLocalTime,
                                         toLocalTime, 
-                                        (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift()),
+                                        _globalAppSettings.GetSnapshot().GetDayStartShift()),
                                     new Folder[0],
                                     null)),
                             null);

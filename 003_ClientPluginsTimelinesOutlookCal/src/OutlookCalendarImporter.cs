@@ -280,7 +280,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 		/// Recursive walk that collects calendar folders with "/" joined path names. It goes into
 		/// every folder at levels 0 and 1, and deeper only under calendar folders.
 		/// </summary>
-		private static void GetSubFolders(List<OutlookCalendarFolder> calendarFolders, string shiftName, object olFolders, int level) {
+		private static void GetSubFolders(List<OutlookCalendarFolder> calendarFolders, string parentPath, object olFolders, int level) {
 			var olFolder = olFolders.GetType().InvokeMember("GetFirst", System.Reflection.BindingFlags.InvokeMethod, null, olFolders, null);
 			while (olFolder != null) {
 				try {
@@ -288,14 +288,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					var olName = olFolder.GetType().InvokeMember("Name", System.Reflection.BindingFlags.GetProperty, null, olFolder, System.Array.Empty<object>());
 					// Only folders whose default item type is 1 are listed.
 					if ((int)olType == 1) {
-						var olUrl = olFolder.GetType().InvokeMember("EntryID", System.Reflection.BindingFlags.GetProperty, null, olFolder, System.Array.Empty<object>());
+						var olEntryId = olFolder.GetType().InvokeMember("EntryID", System.Reflection.BindingFlags.GetProperty, null, olFolder, System.Array.Empty<object>());
 						// The id stored is the folder's own entry id, which GetFolderFromID opens.
-						calendarFolders.Add(new OutlookCalendarFolder { Name = string.IsNullOrEmpty(shiftName) ? olName.ToString() : shiftName + "/" + (olName != null ? olName.ToString() : null), Id = olUrl.ToString() });
+						calendarFolders.Add(new OutlookCalendarFolder { Name = string.IsNullOrEmpty(parentPath) ? olName.ToString() : parentPath + "/" + (olName != null ? olName.ToString() : null), Id = olEntryId.ToString() });
 					}
 					// Shared calendar will ahve item type 1 and folders = null, so next will throw null exception
 					var olSubFolders = olFolder.GetType().InvokeMember("Folders", System.Reflection.BindingFlags.GetProperty, null, olFolder, System.Array.Empty<object>());
 					if ((int)olType == 1 || level <= 1)
-						GetSubFolders(calendarFolders, string.IsNullOrEmpty(shiftName) ? olName.ToString() : shiftName + "/" + (olName != null ? olName.ToString() : null), olSubFolders, level + 1);
+						GetSubFolders(calendarFolders, string.IsNullOrEmpty(parentPath) ? olName.ToString() : parentPath + "/" + (olName != null ? olName.ToString() : null), olSubFolders, level + 1);
 					Marshal.ReleaseComObject(olSubFolders);
 				} catch (Exception ex) {
 					ApplicationLog.WriteError(ex);

@@ -10,9 +10,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 		{
 			// Registered as singletons, so every consumer shares one loader and one fetcher for
 			// the app's lifetime; the add-timeline page is transient, so each one starts fresh.
-			ServiceCollectionServiceExtensions.AddSingleton<OutlookCalendarDayViewLoader>(services);
-			ServiceCollectionServiceExtensions.AddSingleton<OutlookCalendarActivityFetcher>(services);
-			ServiceCollectionServiceExtensions.AddTransient<AddOutlookCalendarSourceTimelineViewModel>(services);
+			services.AddSingleton<OutlookCalendarDayViewLoader>();
+			services.AddSingleton<OutlookCalendarActivityFetcher>();
+			services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
 		}
 	}
 }

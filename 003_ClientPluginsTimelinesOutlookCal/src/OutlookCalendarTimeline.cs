@@ -37,9 +37,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 				// explicit value after the first read.
 				if (!propertyValueOrDefault.HasValue)
 				{
-					bool flag = false;
 					UseCategories = false;
-					return flag;
+					return false;
 				}
 				return propertyValueOrDefault.GetValueOrDefault();
 			}
@@ -49,7 +48,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 			}
 		}
 
-		public OutlookCalendarTimeline(Finkit.ManicTime.Plugins.Timelines.TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
+		public OutlookCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
 			: base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
 		{
 		}

@@ -171,7 +171,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             return Task.Run(() =>
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out var interval))
+                    if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
                         UpdateInterval = "2";
 
                     if (TrySaveConnection())
@@ -243,7 +243,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 timeline.OutlookCalendars = outlookCalendars;
 
                 var from = Clock.Now().Date;
-                var to = Clock.Now().AddDays(0).Date;
+                var to = Clock.Now().Date;
 
                 OutlookCalendarImporter.GetEvents(outlookCalendars, useCategories, () => timelineEntityFactory.Create<Group>(timeline),
                     () => timelineEntityFactory.Create<Activity>(timeline),
