@@ -14,11 +14,11 @@ namespace Plugins.CustomTitle
         /// </summary>
         private EventHandler eventHandler = delegate { };
         private FileSystemWatcher fullPathWatcher;
-        private FileSystemWatcher oldFullPathWatcher;
+        private FileSystemWatcher folderWatcher;
         private readonly string path;
         private readonly string fileName;
-        private readonly string oldFullPath;
-        private readonly string directoryPath;
+        private readonly string folderPath;
+        private readonly string parentFolderPath;
 
         public event EventHandler Changed
         {
@@ -59,10 +59,9 @@ namespace Plugins.CustomTitle
             this.path = path;
 
             fileName = Path.GetFileName(path);
-            // Despite its name, this holds the folder containing the file. For C:\a\b\t.txt:
-            // fileName t.txt, oldFullPath C:\a\b, directoryPath C:\a.
-            oldFullPath = Path.GetDirectoryName(path);
-            directoryPath = Path.GetDirectoryName(this.oldFullPath);
+            // For C:\a\b\t.txt: fileName t.txt, folderPath C:\a\b, parentFolderPath C:\a.
+            folderPath = Path.GetDirectoryName(path);
+            parentFolderPath = Path.GetDirectoryName(this.folderPath);
         }
 
         /// <summary>
@@ -81,21 +80,21 @@ namespace Plugins.CustomTitle
 
                     // Both watchers sit on the parent of the file's folder, so renaming that
                     // folder is also seen.
-                    fullPathWatcher = new FileSystemWatcher(directoryPath, fileName);
-                    oldFullPathWatcher = new FileSystemWatcher(directoryPath);
+                    fullPathWatcher = new FileSystemWatcher(parentFolderPath, fileName);
+                    folderWatcher = new FileSystemWatcher(parentFolderPath);
 
                     fullPathWatcher.Changed += FullPathWatcherHandleEvent;
                     fullPathWatcher.Created += FullPathWatcherHandleEvent;
                     fullPathWatcher.Deleted += FullPathWatcherHandleEvent;
                     fullPathWatcher.Renamed += FullPathWatcherHandleEvent;
 
-                    oldFullPathWatcher.Renamed += OldFullPathWatcherHandleEvent;
+                    folderWatcher.Renamed += FolderWatcherHandleEvent;
 
                     fullPathWatcher.IncludeSubdirectories = true;
-                    oldFullPathWatcher.IncludeSubdirectories = true;
+                    folderWatcher.IncludeSubdirectories = true;
 
                     fullPathWatcher.EnableRaisingEvents = true;
-                    oldFullPathWatcher.EnableRaisingEvents = true;
+                    folderWatcher.EnableRaisingEvents = true;
                 }
                 catch (Exception exception)
                 {
@@ -120,12 +119,12 @@ namespace Plugins.CustomTitle
                     fullPathWatcher = null;
                 }
 
-                if (oldFullPathWatcher != null)
+                if (folderWatcher != null)
                 {
-                    oldFullPathWatcher.EnableRaisingEvents = false;
-                    oldFullPathWatcher.Renamed -= OldFullPathWatcherHandleEvent;
-                    oldFullPathWatcher.Dispose();
-                    oldFullPathWatcher = null;
+                    folderWatcher.EnableRaisingEvents = false;
+                    folderWatcher.Renamed -= FolderWatcherHandleEvent;
+                    folderWatcher.Dispose();
+                    folderWatcher = null;
                 }
             }
         }
@@ -143,12 +142,12 @@ namespace Plugins.CustomTitle
             }
         }
 
-        private void OldFullPathWatcherHandleEvent(object sender, RenamedEventArgs e)
+        private void FolderWatcherHandleEvent(object sender, RenamedEventArgs e)
         {
             // Fires when the file's folder is renamed away from or back to its name while the file
             // exists inside, or when the file itself is renamed away.
-            if ((string.Compare(e.OldFullPath, oldFullPath, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, fileName)))
-                || (string.Compare(e.FullPath, oldFullPath, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, fileName)))
+            if ((string.Compare(e.OldFullPath, folderPath, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, fileName)))
+                || (string.Compare(e.FullPath, folderPath, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, fileName)))
                 || (string.Compare(e.OldFullPath, path, StringComparison.OrdinalIgnoreCase) == 0))
             {
                 HandleEvent();

@@ -129,7 +129,7 @@ namespace Plugins.CustomTitle
                         // Without a replacement, the group name is the first capture group that is
                         // non-empty after trimming. If there is none, it stays "", and the rule
                         // produces nothing.
-                        if (match.Success && match.Groups.Count >= 1 + 1)
+                        if (match.Success && match.Groups.Count >= 2)
                         {
                             // skip first match, because it's equal to entire window title
                             for (int index = 1; index < match.Groups.Count; index++)
@@ -159,7 +159,7 @@ namespace Plugins.CustomTitle
                             // here still lets the rule succeed, because only the group name is
                             // checked.
                             var match = Regex.Match(application.WindowTitle, rule.DocumentPattern);
-                            if (match.Success && match.Groups.Count >= 1 + 1)
+                            if (match.Success && match.Groups.Count >= 2)
                             {
                                 // skip first match, because it's equal to entire window title
                                 for (int index = 1; index < match.Groups.Count; index++)

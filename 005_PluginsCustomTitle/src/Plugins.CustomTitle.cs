@@ -31,15 +31,15 @@ namespace Plugins.CustomTitle
             CopyFromFileIfNeedTo(file,localRulesFilePath);
             // Re-applies the setting whenever settings change; the returned subscription is
             // released in Dispose.
-            _fileWatcher = appSettings.SafeSubscribe(InitializeSettings);
+            _settingsSubscription = appSettings.SafeSubscribe(InitializeSettings);
             
         }
 
         private void InitializeSettings(IGlobalAppSettingsSnapshot appSettings)
         {
-            var myValue = appSettings.Get<bool?>(StringLookup.ft(28072));
+            var isJumpListEnabled = appSettings.Get<bool?>(StringLookup.ft(28072));
             // A missing setting reads as null and turns tracking off.
-            _jumpListRecentFileRetriever.SetIsEnabled(myValue.GetValueOrDefault());
+            _jumpListRecentFileRetriever.SetIsEnabled(isJumpListEnabled.GetValueOrDefault());
         }
 
         private void CopyFromFileIfNeedTo(string fromFilePath,string toFilePath)
@@ -109,13 +109,13 @@ namespace Plugins.CustomTitle
 
         public void Dispose()
         {
-            _fileWatcher.Dispose();
+            _settingsSubscription.Dispose();
             _customTitleRetreiver.Dispose();
         }
 
         private readonly CustomTitleRetreiver _customTitleRetreiver;
         private readonly JumpListRecentFileRetriever _jumpListRecentFileRetriever;
-        private readonly IDisposable _fileWatcher;
+        private readonly IDisposable _settingsSubscription;
     }
     public class CustomTitlePluginServiceConfigurator: IServiceConfigurator
     {
@@ -137,9 +137,9 @@ namespace Plugins.CustomTitle
                     jumpListRecentFileRetriever);
             // The same CustomTitleRetreiver is exposed both as IDocumentRetreiver and as its
             // concrete type.
-            ServiceCollectionServiceExtensions.AddSingleton(services, (IDocumentRetreiver)customTitleRetreiver);
-            ServiceCollectionServiceExtensions.AddSingleton<JumpListRecentFileRetriever>(services, jumpListRecentFileRetriever);
-            ServiceCollectionServiceExtensions.AddSingleton<CustomTitleRetreiver>(services, customTitleRetreiver);
+            services.AddSingleton<IDocumentRetreiver>(customTitleRetreiver);
+            services.AddSingleton(jumpListRecentFileRetriever);
+            services.AddSingleton(customTitleRetreiver);
         }
     }
 }
